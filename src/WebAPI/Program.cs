@@ -27,6 +27,7 @@ namespace RalreRa.WebAPI
 		static void Main(string[] args)
 		{
 			log4net.Config.XmlConfigurator.Configure();
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
 
 			GlobalSetup();
 			StartWebSyncAndTheRestServer();

@@ -1,6 +1,5 @@
 using System;
 using FM.TheRest.Server;
-using System.Net;
 using RalreRa.Core.Models;
 using RalreRa.Server;
 using RalreRa.Server.Managers;

@@ -1,5 +1,4 @@
 using FM.TheRest.Server;
-using System.Net;
 using RalreRa.Core.Models;
 using Newtonsoft.Json;
 using RalreRa.Core.Models.Binding;

@@ -33,6 +33,11 @@ namespace RalreRa.WebAPI
 			get { return new HttpListenerResponseBase(Context.Response); }
 		}
 		
+		public override HttpServerUtilityBase Server
+		{
+			get { return new HttpListenerServerUtilityBase(); }
+		}
+		
 		public override IDictionary Items
 		{
 			get { return _Items; }

@@ -61,6 +61,11 @@ namespace RalreRa.WebAPI
 			get { return Response.Headers.ToNameValueCollection(); }
 		}
 		
+		public override HttpCachePolicyBase Cache
+		{
+			get { return new HttpListenerCachePolicyBase(); }
+		}
+		
 		public override Stream OutputStream
 		{
 			get { return Response.OutputStream; }

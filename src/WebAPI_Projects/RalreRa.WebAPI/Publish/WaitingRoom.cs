@@ -1,36 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Web;
-using RalreRa.Core.Models.Users;
-using RalreRa.Server.ObjectExtenders.Users;
-using RalreRa.Server.Locators;
 using RalreRa.Server.Managers;
-using RalreRa.Server.Managers.Reports;
-using RalreRa.Core.ViewModels.Users;
-using RalreRa.Server.ErrorHandling;
-using RalreRa.Server.ErrorHandling.Exceptions;
-using Common.Exceptions;
-using RalreRa.Server.ErrorHandling.SoftExceptions;
-using RalreRa.Server.Managers.SoftExceptions;
-using RalreRa.Server.Repositories;
-using RalreRa.Server.Logging;
-using RalreRa.Server.Repositories.Queries.Reports;
-using RalreRa.Server.Repositories.Queries.FAX;
-using RalreRa.Server.Basics;
-using RalreRa.Core.Publish;
 using System.Security.Cryptography;
-using RalreRa.Core.Models.Reports;
-using RalreRa.Server.Utility.Messages.Email;
 using RalreRa.Core.Extensions;
-using RalreRa.Core.ViewModels;
-using RalreRa.Server.Repositories.Queries.For_Plugins;
-using RalreRa.Server.Models.For_Plugins.Servers.Encryption;
-using RalreRa.Core.Models.MISC;
 using System.Web.Hosting;
 using System.Text.RegularExpressions;
 using Common;
 using Common.ExtJS;
-using System.Net;
 using System.Security.Permissions;
 using RalreRa.Core.Models;
 using Microsoft.CSharp;
@@ -43,8 +20,6 @@ using System.Diagnostics;
 using FM;
 using FM.WebSync;
 using FM.WebSync.Server;
-using FM.TheRest;
-using FM.TheRest.Server;
 using Twilio;
 using RalreRa.Core.Models.WaitingRoom;
 using RalreRa.Server.Managers.WaitingRoom;
@@ -110,6 +85,7 @@ namespace RalreRa.WebAPI.WebSync.WaitingRoom
             e.ServiceInfo.DataJson = returnValue;
         }
 
+        [WebSyncEvent(EventType.AfterSubscribe, "/waitingroom/chat/{chatId}", FilterType.Template)]
         public static void InitializeChatSession(object sender, WebSyncEventArgs e)
         {
             try

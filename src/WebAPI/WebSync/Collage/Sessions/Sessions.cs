@@ -59,6 +59,7 @@ namespace RalreRa.WebAPI.WebSync.Collage.Sessions
             e.PublishInfo.DataJson = JsonConvert.SerializeObject(sessionMessage);
         }
 
+        [WebSyncEvent(EventType.AfterSubscribe, "/collage/{sessionId}/livechat")]
         public static void LoadHistoricalMessages(Object sender, WebSyncEventArgs e)
         {
             var sessionId = e.Match.GetParameter<int>("sessionId");

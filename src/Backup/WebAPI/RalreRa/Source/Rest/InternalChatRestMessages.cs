@@ -2,7 +2,6 @@ using FM.TheRest;
 using FM.TheRest.Server;
 using RalreRa.Core.Models;
 using RalreRa.Server.Managers;
-using RalreRa.Server.WebSync;
 using Newtonsoft.Json;
 
 namespace RalreRa.WebAPI.Rest

@@ -2,12 +2,10 @@ using FM.TheRest.Server;
 using RalreRa.Core.Extensions;
 using RalreRa.Core.Models;
 using RalreRa.Server.Managers;
-using RalreRa.Server.WebSync;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;
 using FM.WebSync;
-using System.Net;
 namespace RalreRa.WebAPI.Rest
 {
     [TheRestSecurity(true)]

@@ -3,7 +3,6 @@ using FM.TheRest.Server;
 using RalreRa.Core.Extensions;
 using RalreRa.Core.Models;
 using RalreRa.Core.Serialization;
-using RalreRa.Server.Extensions;
 using RalreRa.Server.Managers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,0 +1,15 @@
+namespace RalreRa.Core.Enums
+{
+	public enum ContactType
+	{
+		Personal,
+		Business
+	}
+
+	public enum PresenceStatus
+	{
+		Offline,
+		Online,
+		Busy
+	}
+}

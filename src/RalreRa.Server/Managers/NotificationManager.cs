@@ -1,0 +1,41 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using RalreRa.Core.Models;
+using RalreRa.Server.Db;
+
+namespace RalreRa.Server.Managers
+{
+	public class NotificationManager
+	{
+		public static readonly NotificationManager Instance = new NotificationManager();
+
+		// The push stand-in needs no credentials, and hands on to both networks whatever is configured.
+		public void RegisterGcm(string apiKey)
+		{
+		}
+
+		public void RegisterAPN(string certificatePath, string password, bool production)
+		{
+		}
+
+		public static bool IsAPNToken(string token)
+		{
+			return token != null && Regex.IsMatch(token, "^[0-9a-fA-F]{64}$");
+		}
+
+		public static bool IsNoneToken(string token)
+		{
+			return string.Equals(token, "NONE", StringComparison.OrdinalIgnoreCase);
+		}
+
+		public void InternalChatNotification(User from, User to, InternalChatNotification notification)
+		{
+			var message = (notification as InternalChatMessageNotification)?.InternalChatMessage;
+			var text = (from.DisplayName ?? from.Username) + (message != null ? ": " + message.Message : " is calling");
+			using (var db = new LorvirenDb())
+				foreach (var d in db.Devices.Where(d => d.UserId == to.Id && (d.NotificationNetwork == "GCM" || d.NotificationNetwork == "APN")).ToList())
+					Push.PushSender.Send(d.NotificationNetwork, d.NotificationToken, text);
+		}
+	}
+}
