@@ -218,6 +218,8 @@ namespace FM.TheRest.Server
 			}
 			if (e.ResponseBytes != null)
 			{
+				// each Context.Response resets the type: the handler leaves its own here
+				response.ContentType = context.Items["hack-content-type"] as string ?? "application/octet-stream";
 				response.BinaryWrite(e.ResponseBytes);
 			}
 			else
