@@ -29,7 +29,7 @@ namespace RalreRa.Tests
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 			var pfx = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "test.pfx");
 			process = Start(out Folder, Output, "port", Port, "sslPort", SslPort, "sslCertificatePath", pfx, "sslCertificatePassword", "test",
-				"IceLinkServerPort", StunPort, "IceLinkServerRelayCredentials", "alice:secret,carol:pw");
+				"IceLinkServerPort", StunPort, "IceLinkServerRelayCredentials", "alice:secret,carol:pw", "googlePlayApiKey", "test-key");
 		}
 
 		public static Process Start(out string folder, StringBuilder output, params object[] settings)

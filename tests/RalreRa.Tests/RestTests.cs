@@ -175,7 +175,8 @@ namespace RalreRa.Tests
 			Assert.Equal(new object[] { ids[1], tag + "c", "2" }, new object[] { row["Id"], (string)row["Name"], (string)row["Phone"] });
 			Assert.Equal(tag + "a", (string)S(c, "DELETE", $"/v2/contacts/{ids[2]}").json["Name"]);
 			Assert.Equal("The Contact could not be found.", (string)S(c, "GET", $"/v2/contacts/{ids[2]}").json["Message"]);
-			Assert.Equal("The model 'Nothing' could not be found.", (string)S(c, "GET", "/v2/nothings").json);
+			var unknown = S(c, "GET", "/v2/nothings");
+			Assert.Equal((HttpStatusCode.BadRequest, "The model 'Nothing' could not be found."), (unknown.status, (string)unknown.json["Message"]));
 
 			var meta = S(c, "GET", "/v1/meta/entities").json;
 			Assert.Equal("String", (string)meta.SelectToken("entities[?(@.Name=='User')].Properties[?(@.Name=='Username')].Type"));

@@ -10,13 +10,16 @@ namespace RalreRa.Server.Managers
 	{
 		public static readonly NotificationManager Instance = new NotificationManager();
 
-		// The push stand-in needs no credentials, and hands on to both networks whatever is configured.
+		bool gcm, apn;
+
 		public void RegisterGcm(string apiKey)
 		{
+			gcm = !string.IsNullOrEmpty(apiKey);
 		}
 
 		public void RegisterAPN(string certificatePath, string password, bool production)
 		{
+			apn = !string.IsNullOrEmpty(certificatePath);
 		}
 
 		public static bool IsAPNToken(string token)
@@ -34,7 +37,7 @@ namespace RalreRa.Server.Managers
 			var message = (notification as InternalChatMessageNotification)?.InternalChatMessage;
 			var text = (from.DisplayName ?? from.Username) + (message != null ? ": " + message.Message : " is calling");
 			using (var db = new LorvirenDb())
-				foreach (var d in db.Devices.Where(d => d.UserId == to.Id && (d.NotificationNetwork == "GCM" || d.NotificationNetwork == "APN")).ToList())
+				foreach (var d in db.Devices.Where(d => d.UserId == to.Id && (d.NotificationNetwork == "GCM" && gcm || d.NotificationNetwork == "APN" && apn)).ToList())
 					Push.PushSender.Send(d.NotificationNetwork, d.NotificationToken, text);
 		}
 	}

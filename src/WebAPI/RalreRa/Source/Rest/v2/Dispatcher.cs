@@ -34,6 +34,8 @@ namespace RalreRa.WebAPI.rest.v2
         [TheRestEvent(EventType.Read, "/v2/{pluralName}/", Order = 2)]
         public static void GetEntityList(object sender, TheRestEventArgs e)
         {
+            try
+            {
             var type = GetModelType(e.GetParameter("pluralName").Singularize());
 
             var filters = e.GetFilters(type);
@@ -42,8 +44,6 @@ namespace RalreRa.WebAPI.rest.v2
             var count = 0;
 
             var method = typeof(GenericManager).GetMethod("GetEntityList").MakeGenericMethod(type);
-            try 
-            {
                 var parameters = new object[] { filters, sorts, page, count, e.GetExpand(), e.GetInclude() };
                 var result = method.Invoke(type, parameters);
                 count = (int)parameters[3];
@@ -66,11 +66,10 @@ namespace RalreRa.WebAPI.rest.v2
         [TheRestEvent(EventType.Read, "/v2/{pluralName}/{id}", Order = 2)]
         public static void GetEntity(object sender, TheRestEventArgs e)
         {
-            var type = GetModelType(e.GetParameter("pluralName").Singularize());
-            var id = e.GetParameter<int>("id");
-            
             try
             {
+            var type = GetModelType(e.GetParameter("pluralName").Singularize());
+            var id = e.GetParameter<int>("id");
                 var method = typeof(GenericManager).GetMethod("GetEntity").MakeGenericMethod(type);
                 var parameters = new object[] { id, e.GetExpand(), e.GetInclude() };
                 var result = method.Invoke(type, parameters);
@@ -91,6 +90,8 @@ namespace RalreRa.WebAPI.rest.v2
         [TheRestEvent(EventType.Update, "/v2/{pluralName}/{id}", Order = 1)]
         public static void UpdateEntity(object sender, TheRestEventArgs e)
         {
+            try
+            {
             
             var id = e.GetParameter<int>("id");
             var type = GetModelType(e.GetParameter("pluralName").Singularize());
@@ -100,9 +101,6 @@ namespace RalreRa.WebAPI.rest.v2
 
             settings.ContractResolver = resolver;
             var entity = JsonConvert.DeserializeObject(e.RequestJson, type, settings);
-
-            try
-            {
                 var method = typeof(GenericManager).GetMethod("UpdateEntity").MakeGenericMethod(type);
                 var parameters = new object[] { entity, id, resolver.GetSpecifiedProperties(), e.GetExpand() };
                 var result = method.Invoke(type, parameters);
@@ -124,13 +122,12 @@ namespace RalreRa.WebAPI.rest.v2
          [TheRestEvent(EventType.Delete, "/v2/{pluralName}/{id}", Order = 1)]
         public static void DeleteEntity(object sender, TheRestEventArgs e)
         {
+            try
+            {
             var id = e.GetParameter<int>("id");
             var type = GetModelType(e.GetParameter("pluralName").Singularize());
 
             var entity = JsonConvert.DeserializeObject(e.RequestJson, type);
-
-            try
-            {
                 var method = typeof(GenericManager).GetMethod("DeleteEntity").MakeGenericMethod(type);
                 var parameters = new object[] { entity, id };
                 var result = method.Invoke(type, parameters);
@@ -152,10 +149,10 @@ namespace RalreRa.WebAPI.rest.v2
         [TheRestEvent(EventType.Create, "/v2/{pluralName}", Order = 1)]
         public static void CreateEntity(object sender, TheRestEventArgs e)
         {
-            var type = GetModelType(e.GetParameter("pluralName").Singularize());
-            var entity = JsonConvert.DeserializeObject(e.RequestJson, type);
             try
             {
+            var type = GetModelType(e.GetParameter("pluralName").Singularize());
+            var entity = JsonConvert.DeserializeObject(e.RequestJson, type);
                 var method = typeof(GenericManager).GetMethod("CreateEntity").MakeGenericMethod(type);
                 var parameters = new object[] { entity, e.GetExpand() };
                 var result = method.Invoke(type, parameters);
