@@ -518,7 +518,7 @@ namespace FM.WebSync.Server
 					}
 				}
 				e.Client = client;
-				e.Error = client == null ? "Invalid client." : null;
+				e.Error = client == null && channel?.StartsWith("/meta/") != false ? "Invalid client." : null; // a publisher (no client) may publish and call services
 			}
 			if (e.Error == null && WebSyncServer.Raise(EventType.BeforeRequest, channel, e))
 			{
