@@ -89,6 +89,8 @@ namespace RalreRa.Tests
 		public void Dispose()
 		{
 			process.Kill();
+			process.WaitForExit();
+			Directory.Delete(Folder, true);
 		}
 	}
 
