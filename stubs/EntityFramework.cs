@@ -114,11 +114,7 @@ namespace System.Data.Entity
 				Pending.ForEach(a => a());
 				Pending.Clear();
 				foreach (var l in S.Lists.ToList())
-				{
-					foreach (var o in l.Value)
-						Fix(o);
 					S.Raw[l.Key.Name] = JArray.FromObject(l.Value, Ser);
-				}
 				Directory.CreateDirectory(Path.GetDirectoryName(S.Path));
 				File.WriteAllText(S.Path, S.Raw.ToString(Formatting.None));
 				return n;
@@ -204,7 +200,7 @@ namespace System.Data.Entity
 			{
 				if (DbContext.Id(entity) == 0)
 					entity.GetType().GetProperty("Id").SetValue(entity, l.Count == 0 ? 1 : l.Max(DbContext.Id) + 1);
-				l.Add(entity);
+				l.Add(c.Fix(entity));
 			});
 			return entity;
 		}

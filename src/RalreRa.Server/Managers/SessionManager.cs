@@ -12,7 +12,7 @@ namespace RalreRa.Server.Managers
 		{
 			using (var db = new LorvirenDb())
 			{
-				var session = db.Sessions.Add(new Session { UserId = userId, User = db.Users.Find(userId), StartTime = startTime ?? DateTime.UtcNow });
+				var session = db.Sessions.Add(new Session { UserId = userId, StartTime = startTime ?? DateTime.UtcNow });
 				db.SaveChanges();
 				return session;
 			}
