@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using RalreRa.Core.Cryptography;
 using RalreRa.Core.Models;
@@ -14,7 +13,7 @@ namespace RalreRa.Tests
 	{
 		static User NewUser()
 		{
-			return UserManager.RegisterUser(null, new RegisterModel { Username = Guid.NewGuid() + "@test", Password = "pw" });
+			return UserManager.RegisterUser(null, new RegisterModel { Username = ProgramFixture.NewName(), Password = "pw" });
 		}
 
 		static bool SignIn(string username, string password)
@@ -24,8 +23,7 @@ namespace RalreRa.Tests
 
 		static string Code(string to, string subject)
 		{
-			var mails = Directory.GetFiles(Path.Combine(WebUtilities.GetRootAppDataPath(), "mail")).Select(File.ReadAllText);
-			return mails.Single(m => m.Contains(to) && m.Contains(subject)).Split('\n').Single(l => l.StartsWith("Code: ")).Substring(6).Trim();
+			return ProgramFixture.MailedCode(WebUtilities.GetRootAppDataPath(), to, subject);
 		}
 
 		static void Change(string username, string code, string password)
@@ -39,13 +37,13 @@ namespace RalreRa.Tests
 			var user = NewUser();
 			Assert.True(SignIn(user.Username, "pw"));
 			Assert.False(SignIn(user.Username, "wrong"));
-			var email = Guid.NewGuid() + "@test";
+			var email = ProgramFixture.NewName();
 			InvitationManager.Invite(user.Id, SessionManager.CreateSessionForUser(user.Id).Id, email, "Guest");
 			var claim = Code(email, "Invitation");
 			Assert.Null(UserManager.ParseEmailResetCode(claim));
 			Assert.Throws<UnauthorizedAccessException>(() => Change(email, claim, "x"));
 			UserManager.ResetUser(new ResetModel { Username = email });
-			Change(email, Code(email, "reset"), "temp");
+			Change(email, Code(email, "Password reset"), "temp");
 			Assert.False(SignIn(email, "temp"));
 			var guest = UserManager.ParseEmailClaimCode(claim);
 			Assert.Null(UserManager.ParseEmailClaimCode(AES.CreateToken("claim:" + guest.Id, TimeSpan.FromSeconds(-1))));
@@ -59,7 +57,7 @@ namespace RalreRa.Tests
 		{
 			var user = NewUser();
 			Assert.True(UserManager.ResetUser(new ResetModel { Username = user.Username, IP = "1.2.3.4" }));
-			var reset = Code(user.Username, "reset");
+			var reset = Code(user.Username, "Password reset");
 			Assert.Null(UserManager.ParseEmailClaimCode(reset));
 			Assert.False(UserManager.ClaimUser(new RegisterModel { Code = reset, Password = "x" }));
 			Assert.Throws<UnauthorizedAccessException>(() => Change(user.Username, AES.CreateToken("reset:" + user.Id, TimeSpan.FromSeconds(-1)), "x"));

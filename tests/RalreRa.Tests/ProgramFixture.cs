@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 using Newtonsoft.Json;
@@ -68,6 +69,15 @@ namespace RalreRa.Tests
 			var port = ((IPEndPoint)listener.LocalEndpoint).Port;
 			listener.Stop();
 			return port;
+		}
+
+		public static string NewName() => Guid.NewGuid().ToString("N") + "@test";
+
+		// The code mailed to that address with that subject, read from the .eml files under an App_Data folder.
+		public static string MailedCode(string appData, string to, string subject)
+		{
+			return Directory.GetFiles(Path.Combine(appData, "mail")).Select(File.ReadAllText).Where(t => t.Contains("To: " + to) && t.Contains("Subject: " + subject))
+				.Select(t => Regex.Match(t, @"Code: (\S+)").Groups[1].Value).Single(v => v != "");
 		}
 
 		public HttpClient Client()

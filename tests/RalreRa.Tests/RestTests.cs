@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -22,7 +21,7 @@ namespace RalreRa.Tests
 
 		static (HttpStatusCode status, JToken json) S(HttpClient c, string method, string path, object body = null) => ProgramFixture.Send(c, method, "/api" + path, body ?? (method == "POST" ? "" : null));
 
-		static string Name() => Guid.NewGuid().ToString("N") + "@x.com";
+		static string Name() => ProgramFixture.NewName();
 
 		static string Q(string json) => Uri.EscapeDataString(json.Replace('\'', '"'));
 
@@ -34,8 +33,7 @@ namespace RalreRa.Tests
 			return (c, S(c, "POST", "/v1/authenticate", new { Username = name, Password = "pw" }).json);
 		}
 
-		string Code(string to, string subject) => Directory.GetFiles(Path.Combine(program.Folder, "App_Data", "mail")).Select(File.ReadAllText)
-			.Where(t => t.Contains("To: " + to) && t.Contains("Subject: " + subject)).Select(t => Regex.Match(t, @"Code: (\S+)").Groups[1].Value).Single(v => v != "");
+		string Code(string to, string subject) => ProgramFixture.MailedCode(Path.Combine(program.Folder, "App_Data"), to, subject);
 
 		[Fact]
 		public void AccountsAndPasswordReset()

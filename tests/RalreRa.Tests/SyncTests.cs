@@ -27,7 +27,7 @@ namespace RalreRa.Tests
 			this.program = program;
 		}
 
-		static string Name() => Guid.NewGuid().ToString("N") + "@test";
+		static string Name() => ProgramFixture.NewName();
 
 		// A WebSync client over HTTP: signed in when named (an agent's page), else a visitor (Chat.aspx); no client id when its connect was refused.
 		class Peer
