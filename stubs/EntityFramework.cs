@@ -198,8 +198,12 @@ namespace System.Data.Entity
 			var l = Rows;
 			c.Pending.Add(() =>
 			{
+				// Each set keeps the last Id it gave, as an identity column does: a deleted row's Id is not given again.
+				var ids = (JObject)(c.S.Raw["$ids"] ?? (c.S.Raw["$ids"] = new JObject()));
+				var last = Math.Max((int?)ids[typeof(T).Name] ?? 0, l.Count == 0 ? 0 : l.Max(DbContext.Id));
 				if (DbContext.Id(entity) == 0)
-					entity.GetType().GetProperty("Id").SetValue(entity, l.Count == 0 ? 1 : l.Max(DbContext.Id) + 1);
+					entity.GetType().GetProperty("Id").SetValue(entity, last + 1);
+				ids[typeof(T).Name] = Math.Max(last, DbContext.Id(entity));
 				l.Add(c.Fix(entity));
 			});
 			return entity;

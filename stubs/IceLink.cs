@@ -1,11 +1,13 @@
 // Stand-in for Frozen Mountain's IceLink STUN/TURN server (FM.IceLink), which no registry serves:
-// STUN Binding (RFC 5389) and TURN Allocate (RFC 5766) answers over one UDP socket; nothing is relayed.
+// a STUN (RFC 5389) server over one UDP socket, and with relay credentials a TURN (RFC 5766) relay over UDP.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -18,8 +20,9 @@ namespace FM.IceLink
 
 	public class RelayAuthenticateResult
 	{
-		// No MESSAGE-INTEGRITY is checked, so the password is not kept.
-		public static RelayAuthenticateResult FromPassword(string password) { return new RelayAuthenticateResult(); }
+		public string Password { get; private set; }
+
+		public static RelayAuthenticateResult FromPassword(string password) { return new RelayAuthenticateResult { Password = password }; }
 	}
 
 	public class CheckServerArgs
@@ -61,9 +64,7 @@ namespace FM.IceLink
 				try
 				{
 					var ip = IPAddress.Parse(args.IPAddress);
-					var key = new byte[16];
-					new Random().NextBytes(key);
-					Stun.Cookie.CopyTo(key, 0);
+					var key = Stun.NewKey();
 					var request = Stun.Message(0x0001, key);
 					using (var socket = new Socket(ip.AddressFamily, SocketType.Dgram, ProtocolType.Udp) { ReceiveTimeout = 1000 })
 					{
@@ -78,10 +79,10 @@ namespace FM.IceLink
 								{
 									continue;
 								}
-								var address = Stun.ReadAddress(Stun.Find(m, n, 0x0020), key) ?? Stun.ReadAddress(Stun.Find(m, n, 0x0001), null);
+								var address = Stun.ReadEndPoint(Stun.Find(m, n, 0x0020), key) ?? Stun.ReadEndPoint(Stun.Find(m, n, 0x0001), null);
 								if (address != null)
 								{
-									args.PublicIPAddress = address.ToString();
+									args.PublicIPAddress = address.Address.ToString();
 									args.OnSuccess?.Invoke(args);
 									return;
 								}
@@ -98,9 +99,11 @@ namespace FM.IceLink
 
 	public class Server
 	{
+		const string Realm = "icelink";
+		readonly string nonce = Guid.NewGuid().ToString("N");
+		readonly ConcurrentDictionary<IPEndPoint, Allocation> allocations = new ConcurrentDictionary<IPEndPoint, Allocation>();
 		Func<RelayAuthenticateArgs, RelayAuthenticateResult> relay;
 		Socket socket;
-		IPEndPoint relayed;
 
 		public string PublicIPAddress { get; set; }
 
@@ -111,10 +114,21 @@ namespace FM.IceLink
 			var ip = IPAddress.Parse(ipAddress);
 			socket = new Socket(ip.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
 			socket.Bind(new IPEndPoint(ip, port));
-			var bound = (IPEndPoint)socket.LocalEndPoint;
-			relayed = new IPEndPoint(string.IsNullOrEmpty(PublicIPAddress) ? bound.Address : IPAddress.Parse(PublicIPAddress), bound.Port);
 			new Thread(Receive) { IsBackground = true }.Start();
 		}
+
+		// A TURN allocation (RFC 5766): its relay socket, and the peers it may talk to.
+		class Allocation
+		{
+			public Socket Socket;
+			public DateTime Expires;
+			public readonly ConcurrentDictionary<IPAddress, DateTime> Permissions = new ConcurrentDictionary<IPAddress, DateTime>();
+			public readonly ConcurrentDictionary<int, IPEndPoint> Channels = new ConcurrentDictionary<int, IPEndPoint>();
+
+			public bool Permits(IPAddress peer) { return Permissions.TryGetValue(peer, out var until) && until > DateTime.UtcNow; }
+		}
+
+		static EndPoint Any(Socket s) { return new IPEndPoint(s.AddressFamily == AddressFamily.InterNetwork ? IPAddress.Any : IPAddress.IPv6Any, 0); }
 
 		void Receive()
 		{
@@ -123,7 +137,7 @@ namespace FM.IceLink
 			{
 				try
 				{
-					EndPoint from = new IPEndPoint(socket.AddressFamily == AddressFamily.InterNetwork ? IPAddress.Any : IPAddress.IPv6Any, 0);
+					var from = Any(socket);
 					var n = socket.ReceiveFrom(m, ref from);
 					var reply = Answer(m, n, (IPEndPoint)from);
 					if (reply != null)
@@ -138,28 +152,126 @@ namespace FM.IceLink
 			}
 		}
 
+		// What the peers send to the allocation's relay socket goes to its client, until the allocation ends.
+		void Relay(IPEndPoint client, Allocation a)
+		{
+			var m = new byte[2048];
+			while (a.Expires > DateTime.UtcNow)
+			{
+				try
+				{
+					var from = Any(a.Socket);
+					var n = a.Socket.ReceiveFrom(m, ref from);
+					var peer = (IPEndPoint)from;
+					if (a.Permits(peer.Address))
+					{
+						var channel = a.Channels.FirstOrDefault(c => c.Value.Equals(peer)).Key;
+						var key = Stun.NewKey();
+						socket.SendTo(channel != 0 ? new byte[] { (byte)(channel >> 8), (byte)channel, (byte)(n >> 8), (byte)n }.Concat(m.Take(n)).ToArray()
+							: Stun.Message(0x0017, key, Stun.Address(0x0012, peer, key), Stun.Attribute(0x0013, m.Take(n).ToArray())), client);
+					}
+				}
+				catch (SocketException) { }
+			}
+			((ICollection<KeyValuePair<IPEndPoint, Allocation>>)allocations).Remove(new KeyValuePair<IPEndPoint, Allocation>(client, a));
+			a.Socket.Close();
+		}
+
 		byte[] Answer(byte[] m, int n, IPEndPoint from)
 		{
+			var a = allocations.TryGetValue(from, out var found) && found.Expires > DateTime.UtcNow ? found : null;
+			IPEndPoint peer;
+			if (n >= 4 && (m[0] & 0xC0) == 0x40)
+			{
+				// ChannelData: to the channel's peer.
+				if (a != null && a.Channels.TryGetValue(m[0] << 8 | m[1], out peer) && 4 + (m[2] << 8 | m[3]) <= n)
+				{
+					a.Socket.SendTo(m, 4, m[2] << 8 | m[3], SocketFlags.None, peer);
+				}
+				return null;
+			}
 			if (!Stun.IsMessage(m, n))
 			{
 				return null;
 			}
 			var key = m.Skip(4).Take(16).ToArray();
 			var type = m[0] << 8 | m[1];
+			peer = Stun.ReadEndPoint(Stun.Find(m, n, 0x0012), key);
 			if (type == 0x0001)
 			{
 				return Stun.Message(0x0101, key, Stun.Address(0x0020, from, key));
 			}
-			if (type != 0x0003)
+			if (type == 0x0016)
+			{
+				// Send indication: its DATA goes from the relay socket to a permitted peer.
+				var data = Stun.Find(m, n, 0x0013);
+				if (a != null && peer != null && data != null && a.Permits(peer.Address))
+				{
+					a.Socket.SendTo(data, peer);
+				}
+				return null;
+			}
+			if (type != 0x0003 && type != 0x0004 && type != 0x0008 && type != 0x0009)
 			{
 				return null;
 			}
-			var username = Stun.Find(m, n, 0x0006);
-			if (relay != null && username != null && relay(new RelayAuthenticateArgs { Username = Encoding.UTF8.GetString(username) }) != null)
+			var secret = Authenticate(m, n);
+			if (secret == null)
 			{
-				return Stun.Message(0x0103, key, Stun.Address(0x0016, relayed, key), Stun.Address(0x0020, from, key), Stun.Attribute(0x000D, new byte[] { 0, 0, 600 >> 8, 600 & 0xFF }));
+				return Stun.Message(type | 0x0110, key, Stun.Error(401, "Unauthorized"), Stun.Attribute(0x0014, Encoding.UTF8.GetBytes(Realm)), Stun.Attribute(0x0015, Encoding.UTF8.GetBytes(nonce)));
 			}
-			return Stun.Message(0x0113, key, Stun.Attribute(0x0009, new byte[] { 0, 0, 4, 1 }.Concat(Encoding.ASCII.GetBytes("Unauthorized")).ToArray()));
+			if (type == 0x0003 && a == null)
+			{
+				var ip = ((IPEndPoint)socket.LocalEndPoint).Address;
+				a = allocations[from] = new Allocation { Socket = new Socket(ip.AddressFamily, SocketType.Dgram, ProtocolType.Udp) { ReceiveTimeout = 1000 } };
+				a.Socket.Bind(new IPEndPoint(ip, 0));
+				a.Expires = DateTime.UtcNow.AddSeconds(600);
+				var allocation = a;
+				new Thread(() => Relay(from, allocation)) { IsBackground = true }.Start();
+			}
+			if (a == null)
+			{
+				return Stun.Message(type | 0x0110, key, Stun.Error(437, "Allocation Mismatch"));
+			}
+			if (type == 0x0003 || type == 0x0004)
+			{
+				var asked = Stun.Find(m, n, 0x000D);
+				var lifetime = Math.Min(asked == null ? 600 : asked[0] << 24 | asked[1] << 16 | asked[2] << 8 | asked[3], 3600);
+				a.Expires = DateTime.UtcNow.AddSeconds(lifetime);
+				var relayed = new IPEndPoint(string.IsNullOrEmpty(PublicIPAddress) ? ((IPEndPoint)a.Socket.LocalEndPoint).Address : IPAddress.Parse(PublicIPAddress), ((IPEndPoint)a.Socket.LocalEndPoint).Port);
+				var times = Stun.Attribute(0x000D, new byte[] { 0, 0, (byte)(lifetime >> 8), (byte)lifetime });
+				return Stun.Sign(type == 0x0003 ? Stun.Message(0x0103, key, Stun.Address(0x0016, relayed, key), Stun.Address(0x0020, from, key), times) : Stun.Message(0x0104, key, times), secret);
+			}
+			var number = Stun.Find(m, n, 0x000C);
+			if (peer == null || type == 0x0009 && number == null)
+			{
+				return Stun.Message(type | 0x0110, key, Stun.Error(400, "Bad Request"));
+			}
+			if (type == 0x0009)
+			{
+				a.Channels[number[0] << 8 | number[1]] = peer;
+			}
+			a.Permissions[peer.Address] = DateTime.UtcNow.AddSeconds(300);
+			return Stun.Sign(Stun.Message(type | 0x0100, key), secret);
+		}
+
+		// The long-term key, MD5(username:realm:password), when the request carries our NONCE and its MESSAGE-INTEGRITY checks with that key; else null.
+		byte[] Authenticate(byte[] m, int n)
+		{
+			var at = Stun.Offset(m, n, 0x0008);
+			var username = at < 0 ? null : Stun.Find(m, at, 0x0006);
+			var password = username == null || relay == null || Encoding.UTF8.GetString(Stun.Find(m, at, 0x0015) ?? new byte[0]) != nonce ? null
+				: relay(new RelayAuthenticateArgs { Username = Encoding.UTF8.GetString(username) })?.Password;
+			if (password == null)
+			{
+				return null;
+			}
+			var key = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(username) + ":" + Realm + ":" + password));
+			// The integrity covers the message before the attribute, its length counting up to the attribute's end (a FINGERPRINT after it is not covered).
+			var signed = m.Take(at).ToArray();
+			signed[2] = (byte)((at + 4) >> 8);
+			signed[3] = (byte)(at + 4);
+			return new HMACSHA1(key).ComputeHash(signed).SequenceEqual(m.Skip(at + 4).Take(20)) ? key : null;
 		}
 	}
 
@@ -184,7 +296,8 @@ namespace FM.IceLink
 			return new byte[] { (byte)(type >> 8), (byte)type, (byte)(value.Length >> 8), (byte)value.Length }.Concat(value).Concat(new byte[(4 - value.Length % 4) % 4]).ToArray();
 		}
 
-		public static byte[] Find(byte[] m, int n, int type)
+		// Where the first attribute of that type starts, or -1.
+		public static int Offset(byte[] m, int n, int type)
 		{
 			n = Math.Min(n, 20 + (m[2] << 8 | m[3]));
 			for (var i = 20; i + 4 <= n;)
@@ -196,11 +309,38 @@ namespace FM.IceLink
 				}
 				if ((m[i] << 8 | m[i + 1]) == type)
 				{
-					return m.Skip(i + 4).Take(length).ToArray();
+					return i;
 				}
 				i += 4 + (length + 3) / 4 * 4;
 			}
-			return null;
+			return -1;
+		}
+
+		public static byte[] Find(byte[] m, int n, int type)
+		{
+			var i = Offset(m, n, type);
+			return i < 0 ? null : m.Skip(i + 4).Take(m[i + 2] << 8 | m[i + 3]).ToArray();
+		}
+
+		public static byte[] NewKey()
+		{
+			var key = new byte[16];
+			new Random().NextBytes(key);
+			Cookie.CopyTo(key, 0);
+			return key;
+		}
+
+		public static byte[] Error(int code, string reason)
+		{
+			return Attribute(0x0009, new byte[] { 0, 0, (byte)(code / 100), (byte)(code % 100) }.Concat(Encoding.ASCII.GetBytes(reason)).ToArray());
+		}
+
+		// The message with a MESSAGE-INTEGRITY attribute made with that key.
+		public static byte[] Sign(byte[] message, byte[] key)
+		{
+			message[2] = (byte)((message.Length + 4) >> 8);
+			message[3] = (byte)(message.Length + 4);
+			return message.Concat(Attribute(0x0008, new HMACSHA1(key).ComputeHash(message))).ToArray();
 		}
 
 		// XOR-encoded address attribute.
@@ -214,14 +354,14 @@ namespace FM.IceLink
 		}
 
 		// key null: plain MAPPED-ADDRESS.
-		public static IPAddress ReadAddress(byte[] value, byte[] key)
+		public static IPEndPoint ReadEndPoint(byte[] value, byte[] key)
 		{
 			if (value == null || value.Length < 8)
 			{
 				return null;
 			}
 			var bytes = value.Skip(4).Take(value[1] == 2 ? 16 : 4).Select((b, i) => (byte)(key == null ? b : b ^ key[i])).ToArray();
-			return bytes.Length == 4 || bytes.Length == 16 ? new IPAddress(bytes) : null;
+			return bytes.Length == 4 || bytes.Length == 16 ? new IPEndPoint(new IPAddress(bytes), (value[2] << 8 | value[3]) ^ (key == null ? 0 : 0x2112)) : null;
 		}
 	}
 }

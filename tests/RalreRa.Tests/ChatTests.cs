@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Common.Queryable;
 using RalreRa.Core.Cryptography;
@@ -60,11 +61,15 @@ namespace RalreRa.Tests
 		}
 
 		[Fact]
-		public void ExpiredFileTokenIsRefused()
+		public void ExpiredOrDeletedFileTokenIsRefused()
 		{
 			var file = Add(new InternalChatFile { InternalChatId = 1, Filename = "a.txt" });
 			Assert.Equal(file.Id, InternalChatFileManager.ParseFileToken(file.Token).Id);
 			Assert.Null(InternalChatFileManager.ParseFileToken(AES.CreateToken("file:" + file.Id, TimeSpan.FromSeconds(-1))));
+			InternalChatFile.RootFolder = Path.GetTempPath();
+			InternalChatFileManager.DeleteInternalChatFile(file.Id);
+			Add(new InternalChatFile { InternalChatId = 1, Filename = "b.txt" });
+			Assert.Null(InternalChatFileManager.ParseFileToken(file.Token));
 		}
 
 		[Fact]

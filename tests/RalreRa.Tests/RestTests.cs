@@ -40,8 +40,9 @@ namespace RalreRa.Tests
 		{
 			var c = program.Client();
 			var name = Name();
-			var user = S(c, "POST", "/v1/createaccount", new { Username = name, Password = "pw", DisplayName = "Ann" }).json;
+			var user = S(c, "POST", "/v1/createaccount", new { Username = name, Password = "pw", DisplayName = "Ann", CompanyId = 1 }).json;
 			Assert.Equal("Ann", (string)user["DisplayName"]);
+			Assert.NotEqual(1, (int)user["CompanyId"]);
 			Assert.Equal(HttpStatusCode.Forbidden, S(c, "POST", "/v1/authenticate", new { Username = name, Password = "bad" }).status);
 			Assert.Equal(user["Id"], S(c, "POST", "/v1/authenticate", new { Username = name, Password = "pw" }).json["Id"]);
 			Assert.Equal(name, (string)S(c, "GET", "/v1/authenticate").json["Username"]);

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
@@ -36,13 +37,21 @@ namespace RalreRa.Tests
 			public readonly JToken User, Hello;
 			readonly string id;
 
-			public Peer(ProgramFixture program, string name = null, object meta = null, int? company = null)
+			// Invited by a peer: joins its company by claiming the invitation.
+			public Peer(ProgramFixture program, string name = null, object meta = null, Peer inviter = null)
 			{
 				Http = program.Client();
 				Http.DefaultRequestHeaders.Referrer = new Uri("http://127.0.0.1/" + (name == null ? "Chat.aspx" : "Agent.aspx"));
+				if (inviter != null)
+				{
+					var session = ProgramFixture.Send(inviter.Http, "POST", "/api/v1/collage/sessions", "").json["Id"];
+					ProgramFixture.Send(inviter.Http, "POST", "/api/v1/collage/invitations", new { SessionId = session, Email = name });
+					ProgramFixture.Send(Http, "POST", "/api/v1/claimaccount", new { Username = name, Password = "pw", Code = ProgramFixture.MailedCode(Path.Combine(program.Folder, "App_Data"), name, "Invitation") });
+				}
+				else if (name != null)
+					ProgramFixture.Send(Http, "POST", "/api/v1/createaccount", new { Username = name, Password = "pw" });
 				if (name != null)
 				{
-					ProgramFixture.Send(Http, "POST", "/api/v1/createaccount", new { Username = name, Password = "pw", CompanyId = company });
 					User = ProgramFixture.Send(Http, "POST", "/api/v1/authenticate", new { Username = name, Password = "pw" }).json;
 				}
 				Hello = Post(new { channel = "/meta/handshake", meta })[0];
@@ -112,7 +121,7 @@ namespace RalreRa.Tests
 			var name = Name();
 			var alice = new Peer(program, name);
 			int a = (int)alice.User["Id"], company = (int)alice.User["CompanyId"];
-			var carol = new Peer(program, Name(), company: company);
+			var carol = new Peer(program, Name(), inviter: alice);
 			var c = (int)carol.User["Id"];
 			var presence = "/" + company + "/presence";
 			Assert.False((bool)alice.Sub("/" + (company + 1) + "/presence")["successful"]);
@@ -176,27 +185,61 @@ namespace RalreRa.Tests
 			Assert.Empty(agent.Sub("/waitingroom/activeChats")["ext"]["activeChats"]);
 		}
 
-		static byte[] Stun(UdpClient udp, int type, string username)
+		// Sends a STUN message (zero transaction id) with these attributes and, given a key, MESSAGE-INTEGRITY.
+		static void Stun(UdpClient udp, int type, byte[] key, params (int type, byte[] value)[] attributes)
 		{
-			var value = Encoding.ASCII.GetBytes(username.PadRight((username.Length + 3) / 4 * 4, '\0'));
-			var m = new byte[] { 0, (byte)type, 0, (byte)(value.Length + 4), 0x21, 0x12, 0xA4, 0x42 }.Concat(new byte[12])
-				.Concat(new byte[] { 0, 6, 0, (byte)username.Length }).Concat(value).ToArray();
+			var body = attributes.SelectMany(a => new byte[] { 0, (byte)a.type, 0, (byte)a.value.Length }.Concat(a.value).Concat(new byte[(4 - a.value.Length % 4) % 4])).ToArray();
+			var m = new byte[] { 0, (byte)type, 0, (byte)(body.Length + (key == null ? 0 : 24)), 0x21, 0x12, 0xA4, 0x42 }.Concat(new byte[12]).Concat(body).ToArray();
+			if (key != null)
+				m = m.Concat(new byte[] { 0, 8, 0, 20 }).Concat(new HMACSHA1(key).ComputeHash(m)).ToArray();
 			udp.Send(m, m.Length);
-			var from = new IPEndPoint(0, 0);
+		}
+
+		static byte[] Receive(UdpClient udp, out IPEndPoint from)
+		{
+			from = new IPEndPoint(0, 0);
 			return udp.Receive(ref from);
+		}
+
+		static byte[] Attribute(byte[] m, int type)
+		{
+			for (var i = 20; i < m.Length; i += 4 + (m[i + 3] + 3) / 4 * 4)
+				if (m[i + 1] == type)
+					return m.Skip(i + 4).Take(m[i + 3]).ToArray();
+			return null;
 		}
 
 		[Fact]
 		public void StunTurn()
 		{
 			using (var udp = new UdpClient("127.0.0.1", program.StunPort))
+			using (var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
 			{
-				udp.Client.ReceiveTimeout = 5000;
-				var reply = Stun(udp, 1, "");
-				Assert.Equal(new[] { 0x0101, 0x0020, ((IPEndPoint)udp.Client.LocalEndPoint).Port }, new[] { reply[0] << 8 | reply[1], reply[20] << 8 | reply[21], (reply[26] << 8 | reply[27]) ^ 0x2112 });
-				Assert.Equal(0x0103, (reply = Stun(udp, 3, "carol"))[0] << 8 | reply[1]);
-				reply = Stun(udp, 3, "mallory");
+				udp.Client.ReceiveTimeout = peer.Client.ReceiveTimeout = 5000;
+				Stun(udp, 1, null);
+				var reply = Receive(udp, out var from);
+				Assert.Equal(new[] { 0x0101, ((IPEndPoint)udp.Client.LocalEndPoint).Port }, new[] { reply[0] << 8 | reply[1], (reply[26] << 8 | reply[27]) ^ 0x2112 });
+				Stun(udp, 3, null);
+				reply = Receive(udp, out from);
 				Assert.Equal(new[] { 0x0113, 401 }, new[] { reply[0] << 8 | reply[1], reply[26] * 100 + reply[27] });
+				var realm = Attribute(reply, 0x14);
+				var asked = new[] { (6, Encoding.UTF8.GetBytes("carol")), (0x14, realm), (0x15, Attribute(reply, 0x15)) };
+				byte[] Key(string password) => MD5.Create().ComputeHash(Encoding.UTF8.GetBytes("carol:" + Encoding.UTF8.GetString(realm) + ":" + password));
+				Stun(udp, 3, Key("bad"), asked);
+				Assert.Equal(0x13, Receive(udp, out from)[1]);
+				Stun(udp, 3, Key("pw"), asked);
+				var relayed = Attribute(Receive(udp, out from), 0x16);
+				// Through a permission and a Send indication to a plain UDP peer, which answers the relayed address: back as a Data indication.
+				var port = ((IPEndPoint)peer.Client.LocalEndPoint).Port ^ 0x2112;
+				var address = (0x12, new byte[] { 0, 1, (byte)(port >> 8), (byte)port, 127 ^ 0x21, 0x12, 0xA4, 1 ^ 0x42 });
+				Stun(udp, 8, Key("pw"), asked.Append(address).ToArray());
+				Assert.Equal(0x0108, (reply = Receive(udp, out from))[0] << 8 | reply[1]);
+				Stun(udp, 0x16, null, address, (0x13, Encoding.UTF8.GetBytes("ping")));
+				Assert.Equal("ping", Encoding.UTF8.GetString(Receive(peer, out from)));
+				Assert.Equal((relayed[2] << 8 | relayed[3]) ^ 0x2112, from.Port);
+				peer.Send(Encoding.UTF8.GetBytes("pong"), 4, from);
+				reply = Receive(udp, out from);
+				Assert.Equal("0x17 pong", "0x" + reply[1].ToString("x") + " " + Encoding.UTF8.GetString(Attribute(reply, 0x13)));
 			}
 			var output = new StringBuilder();
 			var other = ProgramFixture.Start(out _, output, "port", ProgramFixture.FreePort(), "IceLinkServerPort", ProgramFixture.FreePort(), "ExternalSTUNServer", "127.0.0.1:" + program.StunPort);

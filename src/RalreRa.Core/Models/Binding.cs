@@ -13,7 +13,6 @@ namespace RalreRa.Core.Models.Binding
 		public string Username { get; set; }
 		public string Password { get; set; }
 		public string DisplayName { get; set; }
-		public int? CompanyId { get; set; }
 		public string Code { get; set; }
 	}
 

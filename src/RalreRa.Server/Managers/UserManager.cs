@@ -43,7 +43,7 @@ namespace RalreRa.Server.Managers
 			{
 				if (string.IsNullOrWhiteSpace(model.Username) || Find(db, model.Username) != null)
 					throw new InvalidOperationException("The username is missing or already taken.");
-				var user = new User { Username = model.Username, DisplayName = model.DisplayName ?? model.Username, CompanyId = creator?.CompanyId ?? model.CompanyId ?? 0 };
+				var user = new User { Username = model.Username, DisplayName = model.DisplayName ?? model.Username, CompanyId = creator?.CompanyId ?? 0 };
 				SetPassword(user, model.Password);
 				if (user.CompanyId == 0)
 				{
