@@ -238,7 +238,8 @@ namespace FM.IceLink
 				var asked = Stun.Find(m, n, 0x000D);
 				var lifetime = Math.Min(asked == null ? 600 : asked[0] << 24 | asked[1] << 16 | asked[2] << 8 | asked[3], 3600);
 				a.Expires = DateTime.UtcNow.AddSeconds(lifetime);
-				var relayed = new IPEndPoint(string.IsNullOrEmpty(PublicIPAddress) ? ((IPEndPoint)a.Socket.LocalEndPoint).Address : IPAddress.Parse(PublicIPAddress), ((IPEndPoint)a.Socket.LocalEndPoint).Port);
+				var bound = (IPEndPoint)a.Socket.LocalEndPoint;
+				var relayed = new IPEndPoint(string.IsNullOrEmpty(PublicIPAddress) ? bound.Address : IPAddress.Parse(PublicIPAddress), bound.Port);
 				var times = Stun.Attribute(0x000D, new byte[] { 0, 0, (byte)(lifetime >> 8), (byte)lifetime });
 				return Stun.Sign(type == 0x0003 ? Stun.Message(0x0103, key, Stun.Address(0x0016, relayed, key), Stun.Address(0x0020, from, key), times) : Stun.Message(0x0104, key, times), secret);
 			}
