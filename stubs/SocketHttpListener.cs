@@ -223,12 +223,6 @@ namespace SocketHttpListener.Net
 				response.Close();
 			}
 		}
-
-		public void Close(byte[] bytes, bool willBlock)
-		{
-			body.Write(bytes, 0, bytes.Length);
-			Close();
-		}
 	}
 
 	public class WebHeaderCollection

@@ -218,7 +218,7 @@ namespace FM.TheRest.Server
 			}
 			if (e.ResponseBytes != null)
 			{
-				// each Context.Response resets the type: the handler leaves its own here
+				// the handler leaves its own type here; other bytes go as octet-stream
 				response.ContentType = context.Items["hack-content-type"] as string ?? "application/octet-stream";
 				response.BinaryWrite(e.ResponseBytes);
 			}

@@ -63,11 +63,12 @@ namespace RalreRa.Tests
 		[Fact]
 		public void ExpiredOrDeletedFileTokenIsRefused()
 		{
-			var file = Add(new InternalChatFile { InternalChatId = 1, Filename = "a.txt" });
+			var chat = InternalChatManager.CreateInternalChat(new InternalChat { User1 = NewUser() });
+			var file = Add(new InternalChatFile { InternalChatId = chat.Id, Filename = "a.txt" });
 			Assert.Equal(file.Id, InternalChatFileManager.ParseFileToken(file.Token).Id);
 			Assert.Null(InternalChatFileManager.ParseFileToken(AES.CreateToken("file:" + file.Id, TimeSpan.FromSeconds(-1))));
 			InternalChatFile.RootFolder = Path.GetTempPath();
-			InternalChatFileManager.DeleteInternalChatFile(file.Id);
+			InternalChatFileManager.DeleteInternalChatFile(file.Id, chat.User1);
 			Add(new InternalChatFile { InternalChatId = 1, Filename = "b.txt" });
 			Assert.Null(InternalChatFileManager.ParseFileToken(file.Token));
 		}

@@ -137,18 +137,22 @@ namespace RalreRa.Tests
 			var pdf = S(a, "POST", "/v2/internalchatfiles", new { InternalChatId = chat, Filename = "b.pdf" }).json["Id"];
 			Assert.Equal(new[] { "a.png", "b.pdf" }, S(a, "GET", $"/v1/internalchat/{chat}/files").json.Select(f => (string)f["Filename"]));
 			Assert.Equal(2, S(a, "POST", $"/v1/internalchat/{chat}/files").json.Count());
+			var o = SignUp().c;
+			Assert.Equal(HttpStatusCode.Forbidden, S(o, "GET", $"/v1/internalchat/{chat}/files").status);
 
 			HttpResponseMessage Get(HttpClient c, string p) => c.GetAsync("/api/v1/internalchatfiles/" + p).Result;
 			byte[] Bytes(HttpResponseMessage r) => r.Content.ReadAsByteArrayAsync().Result;
 			Size Size(HttpResponseMessage r) => Image.FromStream(new MemoryStream(Bytes(r))).Size;
 			var byId = Get(a, file["Id"].ToString());
 			Assert.Equal(new object[] { "image/png", png }, new object[] { byId.Content.Headers.ContentType.MediaType, Bytes(byId) });
-			Assert.Equal(HttpStatusCode.Forbidden, Get(SignUp().c, file["Id"].ToString()).StatusCode);
+			Assert.Equal(HttpStatusCode.Forbidden, Get(o, file["Id"].ToString()).StatusCode);
 			Assert.Equal(png, Bytes(Get(program.Client(), (string)file["Token"])));
 			var h = Get(a, file["Id"] + "?download=true").Content.Headers;
 			Assert.Equal(new[] { "attachment", "\"a.png\"", "application/octet-stream" }, new[] { h.ContentDisposition.DispositionType, h.ContentDisposition.FileName, h.ContentType.MediaType });
 			Assert.Equal(new Size(20, 10), Size(Get(a, file["Id"] + "?w=20&h=10")));
+			Assert.True(System.Threading.Tasks.Task.WhenAll(Enumerable.Range(0, 8).Select(i => a.GetAsync("/api/v1/internalchatfiles/" + file["Id"] + "?w=2&h=1"))).Result.All(r => r.IsSuccessStatusCode));
 			Assert.Equal(new Size(16, 12), Size(Get(a, pdf + "?w=16&h=12")));
+			Assert.Equal(HttpStatusCode.Forbidden, o.DeleteAsync("/api/v1/internalchatfiles/" + pdf).Result.StatusCode);
 			Assert.Equal(HttpStatusCode.OK, a.DeleteAsync("/api/v1/internalchatfiles/" + pdf).Result.StatusCode);
 			Assert.False(File.Exists(Path.Combine(folder, "b.pdf")));
 			Assert.Equal("Invalid file specified.", (string)S(a, "GET", "/v1/internalchatfiles/" + pdf).json);
@@ -176,6 +180,7 @@ namespace RalreRa.Tests
 			Assert.Equal("The Contact could not be found.", (string)S(c, "GET", $"/v2/contacts/{ids[2]}").json["Message"]);
 			var unknown = S(c, "GET", "/v2/nothings");
 			Assert.Equal((HttpStatusCode.BadRequest, "The model 'Nothing' could not be found."), (unknown.status, (string)unknown.json["Message"]));
+			Assert.DoesNotContain(" at ", unknown.json.ToString());
 
 			var meta = S(c, "GET", "/v1/meta/entities").json;
 			Assert.Equal("String", (string)meta.SelectToken("entities[?(@.Name=='User')].Properties[?(@.Name=='Username')].Type"));

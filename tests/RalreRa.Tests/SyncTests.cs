@@ -84,12 +84,15 @@ namespace RalreRa.Tests
 			var longitude = new Random().Next();
 			var refused = ProgramFixture.Send(program.Client(), "POST", "/websync", "[{channel:'/meta/handshake',ext:{'mwc.location':{Longitude:" + longitude + "}}}]").json[0];
 			Assert.Equal("Authentication required.", (string)refused["error"]);
-			Assert.True((bool)new Peer(program, meta: new { }).Hello["successful"]);
-			var alice = new Peer(program, Name());
+			var guest = new Peer(program, meta: new { });
+			Assert.True((bool)guest.Hello["successful"]);
+			var name = Name();
+			var alice = new Peer(program, name);
 			Assert.Contains(Rows(alice, "locations"), l => (int)l["Longitude"] == longitude);
 
 			var session = (int)ProgramFixture.Send(alice.Http, "POST", "/api/v1/collage/sessions", new { }).json["Id"];
 			var channel = "/collage/" + session;
+			Assert.All(new[] { guest.Sub(channel + "/livechat"), guest.Pub(channel, new { }) }, r => Assert.Equal("Authentication required.", (string)r["error"]));
 			JToken Joined() => Rows(alice, "sessionparticipants").Single(p => (int)p["SessionId"] == session);
 			Assert.True((bool)alice.Sub(channel)["successful"]);
 			Assert.Equal(alice.User["Id"] + ":", Joined()["UserId"] + ":" + Joined()["LeaveTime"]);
@@ -102,6 +105,8 @@ namespace RalreRa.Tests
 					Assert.True(pushed.TryTake(out var m, 10000));
 					return m;
 				}
+				var cookie = alice.Http.PostAsync("/api/v1/authenticate", new StringContent(JsonConvert.SerializeObject(new { Username = name, Password = "pw" }))).Result.Headers.GetValues("Set-Cookie").First().Split(';')[0].Split(new[] { '=' }, 2);
+				socket.SetCookie(new WebSocketSharp.Net.Cookie(cookie[0], cookie[1]));
 				socket.Connect();
 				socket.Send("{channel:'/meta/handshake',meta:{}}");
 				socket.Send("{channel:'/meta/subscribe',subscription:'" + channel + "/livechat',clientId:'" + Next()["clientId"] + "'}");
@@ -139,12 +144,14 @@ namespace RalreRa.Tests
 			var messages = "/" + company + "/internalchat/" + chat["Id"] + "/messages";
 			Assert.False((bool)alice.Sub("/" + (company + 1) + "/internalchat/" + chat["Id"] + "/messages")["successful"]);
 			Assert.True((bool)alice.Sub(messages)["successful"]);
+			Assert.False((bool)alice.Pub("/0/internalchat/" + chat["Id"] + "/messages", new { Message = "no" }, true)["successful"]);
 			var logged = alice.Pub(messages, new { Message = "hi" }, true)["data"];
 			Assert.Equal(a, (int)logged["UserId"]);
 			Assert.True(JToken.DeepEquals(logged, carol.Poll(carolChannel).Single()["InternalChatMessage"]));
 			Assert.Contains("PUSH GCM " + name + ": " + name + ": hi", Outbox(program));
 
 			var video = "/" + company + "/internalchat/" + chat["Id"] + "/videoconference";
+			Assert.False((bool)alice.Pub("/0/internalchat/" + chat["Id"] + "/videoconference", new { }, true)["successful"]);
 			var alice2 = new Peer(program, name);
 			alice.Sub(aliceChannel);
 			alice2.Sub(aliceChannel);
@@ -171,6 +178,8 @@ namespace RalreRa.Tests
 			agent.Sub(chat, ext: new { handled = true });
 			Assert.Equal(new[] { "add " + id, "remove " + id }, agent.Poll("/waitingroom/chatRequests").Select(d => d["id"] + " " + d["item"]["Chat"]["Id"]));
 			Assert.Contains(agent.Sub("/waitingroom/activeChats")["ext"]["activeChats"], r => (string)r["Chat"]["Id"] == id);
+			visitor.Http.DefaultRequestHeaders.Referrer = null;
+			Assert.DoesNotContain(" at ", (string)visitor.Pub(chat, "x")["error"]);
 			visitor.Pub(chat, new { message = "<b>hi</b>" });
 			agent.Pub(chat, new { notice = "endChat" });
 			var said = visitor.Poll(chat);

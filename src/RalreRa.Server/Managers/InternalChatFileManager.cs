@@ -9,8 +9,9 @@ namespace RalreRa.Server.Managers
 {
 	public static class InternalChatFileManager
 	{
-		public static List<InternalChatFile> GetInternalChatFiles(int chatId)
+		public static List<InternalChatFile> GetInternalChatFiles(int chatId, int userId)
 		{
+			InternalChatParticipantManager.Demand(chatId, userId);
 			using (var db = new LorvirenDb())
 				return db.InternalChatFiles.Where(f => f.InternalChatId == chatId).ToList();
 		}
@@ -21,13 +22,14 @@ namespace RalreRa.Server.Managers
 				return db.InternalChatFiles.Find(fileId);
 		}
 
-		public static void DeleteInternalChatFile(int fileId)
+		public static void DeleteInternalChatFile(int fileId, int userId)
 		{
 			using (var db = new LorvirenDb())
 			{
 				var file = db.InternalChatFiles.Find(fileId);
 				if (file == null)
 					return;
+				InternalChatParticipantManager.Demand(file.InternalChatId, userId);
 				if (File.Exists(file.FullPathOnDisk))
 					File.Delete(file.FullPathOnDisk);
 				db.InternalChatFiles.Remove(file);

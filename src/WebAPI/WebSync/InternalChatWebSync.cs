@@ -60,6 +60,7 @@ namespace RalreRa.WebAPI.WebSync
         [WebSyncSecurity(true)]
         public static void VideoStatusUpdates(Object sender, WebSyncEventArgs e)
         {
+            if (!WebSyncUtilities.ValidateCompanyID(e)) return;
             var chatId = e.Match.GetParameter<int>("chatId");
             var currentUser = UserManager.GetUser(AuthenticationManager.GetCurrentIdentity(e.Context).UserID);
             var chat = InternalChatManager.GetInternalChat(chatId, currentUser.Id);
@@ -80,7 +81,7 @@ namespace RalreRa.WebAPI.WebSync
         [WebSyncEvent(EventType.BeforeService, "/{companyId}/internalchat/{chatId}/messages")]
         public static void LogMessages(Object sender, WebSyncEventArgs e)
         {
-            WebSyncUtilities.ValidateCompanyID(e);
+            if (!WebSyncUtilities.ValidateCompanyID(e)) return;
             var identity = AuthenticationManager.GetCurrentIdentity(e.Context);
             var chatId = e.Match.GetParameter<int>("chatId");
 

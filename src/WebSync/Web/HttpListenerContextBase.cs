@@ -13,6 +13,7 @@ namespace RalreRa.WebAPI
 		private HttpListenerContext Context { get; set; }
 		private string Path { get; set; }
 		
+		private HttpListenerResponseBase _Response;
 		private Dictionary<object, object> _Items = new Dictionary<object, object>();
 		private object _ItemsLock = new object();
 		
@@ -30,7 +31,7 @@ namespace RalreRa.WebAPI
 		
 		public override HttpResponseBase Response
 		{
-			get { return new HttpListenerResponseBase(Context.Response); }
+			get { return _Response ?? (_Response = new HttpListenerResponseBase(Context.Response)); }
 		}
 		
 		public override HttpServerUtilityBase Server

@@ -143,7 +143,16 @@ namespace RalreRa.WebAPI
 		
 		public override void BinaryWrite(byte[] buffer)
 		{
-			try	{ Response.Close(buffer, false); } catch {}
+			try
+			{
+				if (_Cookies != null)
+				{
+					foreach (string name in _Cookies)
+						Response.SetCookie(_Cookies[name].ToSocketCookie());
+				}
+				Response.OutputStream.Write(buffer, 0, buffer.Length);
+			}
+			catch {}
 		}
 			
 		public override void Write(char ch)

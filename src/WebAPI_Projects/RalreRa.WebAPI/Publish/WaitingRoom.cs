@@ -149,7 +149,7 @@ namespace RalreRa.WebAPI.WebSync.WaitingRoom
 
             if (e.Context != null)
             {
-                if (!e.Context.UrlReferrer.LocalPath.EndsWith("Chat.aspx") && e.Context.IsAuthenticated)
+                if ((e.Context.UrlReferrer == null || !e.Context.UrlReferrer.LocalPath.EndsWith("Chat.aspx")) && e.Context.IsAuthenticated)
                 {
                     userId = AuthenticationManager.GetCurrentIdentity(e.Context).UserID;
                 }
@@ -198,7 +198,7 @@ namespace RalreRa.WebAPI.WebSync.WaitingRoom
             }
             catch (Exception ex)
             {
-                e.Cancel(ex.StackTrace);
+                e.Cancel(ex.Message);
             }
         }
 

@@ -23,14 +23,14 @@ namespace RalreRa.WebAPI.Rest
         public static void GetInternalChatFiles(object sender, TheRestEventArgs e)
         {
             var chatid = e.GetParameter<int>("chatId");
-            e.ResponseJson = JsonConvert.SerializeObject(InternalChatFileManager.GetInternalChatFiles(chatid));
+            e.ResponseJson = JsonConvert.SerializeObject(InternalChatFileManager.GetInternalChatFiles(chatid, AuthenticationManager.GetCurrentIdentity(e.Context).UserID));
         }
 
         [TheRestEvent(EventType.Create, "/v1/internalchat/{chatId}/files")]
         public static void GetInternalChatFilesTemp(object sender, TheRestEventArgs e)
         {
             var chatid = e.GetParameter<int>("chatId");
-            e.ResponseJson = JsonConvert.SerializeObject(InternalChatFileManager.GetInternalChatFiles(chatid));
+            e.ResponseJson = JsonConvert.SerializeObject(InternalChatFileManager.GetInternalChatFiles(chatid, AuthenticationManager.GetCurrentIdentity(e.Context).UserID));
         }
 
 
@@ -40,7 +40,7 @@ namespace RalreRa.WebAPI.Rest
             var fileid = e.GetParameter<int>("fileId");
             var root = RalreRa.Server.Web.WebUtilities.GetRootAppDataPath();
 
-            InternalChatFileManager.DeleteInternalChatFile(fileid);
+            InternalChatFileManager.DeleteInternalChatFile(fileid, AuthenticationManager.GetCurrentIdentity(e.Context).UserID);
         }
 
         [TheRestSecurity(false)]
@@ -78,7 +78,7 @@ namespace RalreRa.WebAPI.Rest
         private static byte[] GetImageResized(string path, int width, int height)
         {
             byte[] imageOut = null;
-            using (FileStream fileStream = new FileStream(path, FileMode.Open))
+            using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 using (var image = Image.FromStream(fileStream))
                 {

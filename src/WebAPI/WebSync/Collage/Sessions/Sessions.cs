@@ -20,6 +20,16 @@ namespace RalreRa.WebAPI.WebSync.Collage.Sessions
             }
         }
 
+        // a client let in by its meta data alone (a waiting room visitor) stays out of the sessions
+        [WebSyncEvent(EventType.BeforeSubscribe | EventType.BeforePublish, "^/collage/", FilterType.Regex)]
+        public static void RequireAuthForSessions(Object sender, WebSyncEventArgs e)
+        {
+            if (!AuthenticationManager.GetCurrentIdentity(e.Context).IsAuthenticated)
+            {
+                e.Cancel("Authentication required.");
+            }
+        }
+
         [WebSyncEvent(EventType.AfterConnect)]
         public static void BindAuth(Object sender, WebSyncEventArgs e)
         {

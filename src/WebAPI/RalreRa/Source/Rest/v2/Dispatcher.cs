@@ -182,10 +182,8 @@ namespace RalreRa.WebAPI.rest.v2
             e.ResponseJson = JsonConvert.SerializeObject(new
             {
                 Message = inner.Message,
-                InnerMessage = ex.ToString(),
-                StackTrace = ex.StackTrace,
-                Url = e.Context.Request.RawUrl,
-                Error = ex
+                InnerMessage = ex.Message,
+                Url = e.Context.Request.RawUrl
             }); 
 
             e.StatusCode = HttpStatusCode.BadRequest;
