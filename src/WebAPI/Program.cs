@@ -279,7 +279,7 @@ namespace RalreRa.WebAPI
 		static void StartWebSyncAndTheRestServer()
 		{
 			var listener = new Listener();
-			var portString = ConfigManager.Instance.Port;
+			var port = ConfigManager.Instance.Port;
 			var domain = ConfigManager.Instance.Domain;
 			int sslPort;
 			int.TryParse(ConfigurationManager.AppSettings["sslPort"], out sslPort);
@@ -289,12 +289,12 @@ namespace RalreRa.WebAPI
 			}
 			listener.Start(
 				domain,
-				portString,
+				port,
 				sslPort,
 				ConfigurationManager.AppSettings["webSyncPath"],
 				ConfigurationManager.AppSettings["theRestPath"]
 			);
-			Console.WriteLine("Listening on " + listener.TheRestPath + " and " + listener.WebSyncPath + " with port " + portString + " and SSL port " + sslPort);
+			Console.WriteLine("Listening on " + listener.TheRestPath + " and " + listener.WebSyncPath + " with port " + port + " and SSL port " + sslPort);
 		}
 	}
 }

@@ -58,8 +58,8 @@ namespace RalreRa.WebAPI.Rest
         {
             //create the invitation to the active session
             var sessionId = e.GetParameter<int>("sessionId");
-            var from = JsonConvert.DeserializeObject<User>(e.RequestJson);
-            var invitation = InvitationManager.Invite(AuthenticationManager.GetCurrentIdentity(e.Context).UserID, sessionId, from.Username, from.DisplayName);
+            var invitee = JsonConvert.DeserializeObject<User>(e.RequestJson);
+            var invitation = InvitationManager.Invite(AuthenticationManager.GetCurrentIdentity(e.Context).UserID, sessionId, invitee.Username, invitee.DisplayName);
             e.ResponseJson = JsonConvert.SerializeObject(invitation);
         }
 

@@ -13,7 +13,7 @@ namespace RalreRa.WebAPI.WebSync
         static log4net.ILog Log = log4net.LogManager.GetLogger(typeof(Global));
 
         [WebSyncEvent(EventType.BeforeConnect | EventType.BeforeDisconnect | EventType.BeforeBind | EventType.BeforeUnbind | EventType.BeforeSubscribe | EventType.BeforeUnsubscribe | EventType.BeforePublish | EventType.BeforeNotify | EventType.BeforeService | EventType.BeforeRequest)]
-        public static void CreateInternalChat(Object sender, WebSyncEventArgs e)
+        public static void TrackLocation(Object sender, WebSyncEventArgs e)
         {
             try
             {

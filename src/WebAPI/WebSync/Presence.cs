@@ -29,8 +29,8 @@ namespace RalreRa.WebAPI.WebSync
                 var username = client.Bindings.GetValueJson("username");
                 var strusername = JsonConvert.DeserializeObject<string>(username);
                 var userid = client.Bindings.GetValueJson("userid");
-                var intserid = JsonConvert.DeserializeObject<int>(userid);
-                statuslist.Add(new UserPresence(intserid, PresenceManager.GetWebSyncPresence(strusername)));
+                var intuserid = JsonConvert.DeserializeObject<int>(userid);
+                statuslist.Add(new UserPresence(intuserid, PresenceManager.GetWebSyncPresence(strusername)));
             }
 
             e.SetExtensionValueJson("presence", JsonConvert.SerializeObject(statuslist));

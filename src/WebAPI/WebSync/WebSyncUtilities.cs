@@ -49,18 +49,18 @@ namespace RalreRa.WebAPI.WebSync
             {
                 // Determine if the person is the logged in Username
                 // Get client info
-                Record clientFirstNameString = e.Client.Bindings.GetRecord(USERNAME_BINDING);
-                if (clientFirstNameString != null)
+                Record clientUsername = e.Client.Bindings.GetRecord(USERNAME_BINDING);
+                if (clientUsername != null)
                 {
 
                     // Get the participants in the channel
                     ClientReference[] clients = WebSyncServer.GetSubscribedClients(e.SubscribeInfo.Channel);
                     foreach (ClientReference client in clients)
                     {
-                        Record clientFirstNameInChannelString = client.Bindings.GetRecord(USERNAME_BINDING);
+                        Record clientUsernameInChannel = client.Bindings.GetRecord(USERNAME_BINDING);
 
                         // If anyone in the channel has a username 
-                        if (clientFirstNameInChannelString != null && !clientFirstNameString.ValueJson.Equals(clientFirstNameInChannelString.ValueJson))
+                        if (clientUsernameInChannel != null && !clientUsername.ValueJson.Equals(clientUsernameInChannel.ValueJson))
                         {
                             return true;
                             

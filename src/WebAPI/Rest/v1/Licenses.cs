@@ -18,13 +18,13 @@ namespace RalreRa.WebAPI.Rest.v1
         }
 
         [TheRestEvent(EventType.Read, "/v1/licenses/{licenseId}")]
-        public static void GetLicenseList(object sender, TheRestEventArgs e)
+        public static void GetLicense(object sender, TheRestEventArgs e)
         {
             e.ResponseJson = JsonConvert.SerializeObject(LicenseManager.GetLicense(e.GetParameter<int>("licenseId")));
         }
 
         [TheRestEvent(EventType.Read, "/v1/licenses")]
-        public static void GetLicense(object sender, TheRestEventArgs e)
+        public static void GetLicenseList(object sender, TheRestEventArgs e)
         {
             var licenses = LicenseManager.GetLicenses();
             e.ResponseJson = JsonConvert.SerializeObject(licenses);
