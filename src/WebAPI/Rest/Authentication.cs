@@ -34,7 +34,7 @@ namespace RalreRa.WebAPI.Rest
 
 			if (string.IsNullOrEmpty(code))
 				throw new Exception("No claim code found!");
-			var user = UserManager.ParseEmailResetCode(e.GetParameter("code"));
+			var user = UserManager.ParseEmailResetCode(code);
 			if (user == null)
 				throw new Exception("The specified user was invalid.");
 			if (user.Temporary)

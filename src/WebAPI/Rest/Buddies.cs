@@ -24,8 +24,6 @@ namespace RalreRa.WebAPI.Rest
 		[TheRestEvent(EventType.Get, "/v1/buddies/{userId}")]
 		public static void GetUser(object sender, TheRestEventArgs e)
 		{
-			var form = JsonConvert.DeserializeObject<RegisterModel>(e.RequestJson);
-
 			e.ResponseJson = JsonConvert.SerializeObject(BuddyManager.GetBuddy(e.GetParameter<int>("userId")));
 		}
 	}

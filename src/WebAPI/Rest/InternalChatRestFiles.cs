@@ -38,7 +38,6 @@ namespace RalreRa.WebAPI.Rest
         public static void DeleteInternalChatFile(object sender, TheRestEventArgs e)
         {
             var fileid = e.GetParameter<int>("fileId");
-            var root = RalreRa.Server.Web.WebUtilities.GetRootAppDataPath();
 
             InternalChatFileManager.DeleteInternalChatFile(fileid, AuthenticationManager.GetCurrentIdentity(e.Context).UserID);
         }
@@ -82,9 +81,7 @@ namespace RalreRa.WebAPI.Rest
             {
                 using (var image = Image.FromStream(fileStream))
                 {
-                    Image resized = null;
-
-                    resized = image.ResizeTo(height, width);
+                    var resized = image.ResizeTo(height, width);
                     ImageConverter converter = new ImageConverter();
                     imageOut = (byte[])converter.ConvertTo(resized, typeof(byte[]));
                     resized.Dispose();

@@ -18,7 +18,7 @@ namespace RalreRa.WebAPI.WebSync
 
         public static bool ValidateCompanyID(WebSyncEventArgs e)
         {
-            int companyId = (int)e.Match.GetParameter<int>("companyId");
+            int companyId = e.Match.GetParameter<int>("companyId");
 
             
 

@@ -71,7 +71,7 @@ namespace RalreRa.WebAPI.WebSync.WaitingRoom
         [WebSyncEvent(EventType.BeforeService, "/waitingroom/chatRequest")]
         public static void ProcessChatRequest(object sender, WebSyncEventArgs e)
         {
-            ChatRequest chatRequest = (ChatRequest)JsonConvert.DeserializeObject<ChatRequest>(e.ServiceInfo.DataJson);
+            ChatRequest chatRequest = JsonConvert.DeserializeObject<ChatRequest>(e.ServiceInfo.DataJson);
 
             chatRequest.IpAddress = e.Context.UserHostAddress;
 
@@ -81,8 +81,7 @@ namespace RalreRa.WebAPI.WebSync.WaitingRoom
 
             var sessionInitData = new { value = chatRequestAdd.Chat.Id.ToString() };
 
-            string returnValue = JsonConvert.SerializeObject(sessionInitData);
-            e.ServiceInfo.DataJson = returnValue;
+            e.ServiceInfo.DataJson = JsonConvert.SerializeObject(sessionInitData);
         }
 
         [WebSyncEvent(EventType.AfterSubscribe, "/waitingroom/chat/{chatId}", FilterType.Template)]
@@ -90,7 +89,7 @@ namespace RalreRa.WebAPI.WebSync.WaitingRoom
         {
             try
             {
-                Guid chatId = (Guid)e.Match.GetParameter<Guid>("chatId");
+                Guid chatId = e.Match.GetParameter<Guid>("chatId");
 
                 int? userId = GetUserId(e);
 
@@ -126,7 +125,7 @@ namespace RalreRa.WebAPI.WebSync.WaitingRoom
         [WebSyncEvent(EventType.AfterUnsubscribe, "/waitingroom/chat/{chatId}", FilterType.Template)]
         public static void EndChatSession(object sender, WebSyncEventArgs e)
         {
-            Guid chatId = (Guid)e.Match.GetParameter<Guid>("chatId");
+            Guid chatId = e.Match.GetParameter<Guid>("chatId");
 
             bool cleanUpChat = true;
 
@@ -164,7 +163,7 @@ namespace RalreRa.WebAPI.WebSync.WaitingRoom
             try
             {
 
-                Guid chatId = (Guid)e.Match.GetParameter<Guid>("chatId");
+                Guid chatId = e.Match.GetParameter<Guid>("chatId");
 
 
                 int? userId = GetUserId(e);
